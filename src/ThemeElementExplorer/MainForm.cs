@@ -48,7 +48,7 @@ public partial class MainForm: Form
                 string s = renderer.GetString(strProp);
                 if (String.IsNullOrWhiteSpace(s))
                     continue;
-                node.Nodes.Add(new($"{strProp}: {s}"));
+                node.Nodes.Add($"{strProp}: {s}");
             }
 
             foreach (FilenameProperty filenameProp in Enum.GetValues(typeof(FilenameProperty)))
@@ -56,7 +56,7 @@ public partial class MainForm: Form
                 string s = renderer.GetFilename(filenameProp);
                 if (String.IsNullOrWhiteSpace(s))
                     continue;
-                node.Nodes.Add(new($"{filenameProp}: {s}"));
+                node.Nodes.Add($"{filenameProp}: {s}");
             }
 
             foreach (PointProperty pointProp in Enum.GetValues(typeof(PointProperty)))
@@ -66,7 +66,7 @@ public partial class MainForm: Form
                 // 0 is never shown.
                 if (p == Point.Empty)
                     continue;
-                node.Nodes.Add(new($"{pointProp}: {p.X};{p.Y}"));
+                node.Nodes.Add($"{pointProp}: {p.X};{p.Y}");
             }
 
             foreach (IntegerProperty integerProp in Enum.GetValues(typeof(IntegerProperty)))
@@ -74,7 +74,7 @@ public partial class MainForm: Form
                 int i = renderer.GetInteger(integerProp);
                 if (i == 0)
                     continue;
-                node.Nodes.Add(new($"{integerProp}: {i}"));
+                node.Nodes.Add($"{integerProp}: {i}");
             }
         }
 

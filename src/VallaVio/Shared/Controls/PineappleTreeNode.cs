@@ -243,11 +243,12 @@ namespace VallaVio.Shared.Controls
     /// <summary>
     /// The four renderers are created once, on first use, and shared by every node. Part 1 is the
     /// tree item; the numbers 2, 3, 5 and 6 pick its hot, selected, lost-focus and hot-selected
-    /// states. Returns false, and creates nothing, when visual styles are off.
+    /// states. Returns false, and creates nothing, when visual styles are off or the current style does not
+    /// define the Explorer tree view, as GTK's does not.
     /// </summary>
     protected static bool CanUseThemesRenderer()
     {
-      if (!VisualStyleRenderer.IsSupported)
+      if (!VisualStyleRenderer.IsSupported || !VisualStyleRenderer.IsElementDefined(VisualStyleElement.CreateElement("Explorer::TreeView", 1, 3)))
         return false;
 
       if (rendererSelected==null)

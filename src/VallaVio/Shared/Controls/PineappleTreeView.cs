@@ -135,7 +135,7 @@ namespace VallaVio.Shared.Controls {
 
     #region CanUseThemesRenderer
     private static bool CanUseThemesRenderer() {
-      if (!VisualStyleRenderer.IsSupported)
+      if (!VisualStyleRenderer.IsSupported || !VisualStyleRenderer.IsElementDefined(VisualStyleElement.CreateElement("Explorer::TreeView", 2, 1)))
         return false;
 
       if (rendererClosed == null) {

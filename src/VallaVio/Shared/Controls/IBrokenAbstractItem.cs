@@ -1,0 +1,12 @@
+namespace VallaVio.Shared.Controls
+{
+  /// <summary>
+  /// Item of a broken abstract collection, which hands it its owner and index
+  /// </summary>
+  internal interface IBrokenAbstractItem<TOwner>
+  {
+    TOwner Owner { set; }
+    int ItemIndex { get; set; }
+    void OnRemove();
+  }
+}

@@ -1,0 +1,10 @@
+namespace VallaVio.Shared.Controls
+{
+  /// <summary>
+  /// Owner of a broken abstract collection; told of every change to its items
+  /// </summary>
+  internal interface IBrokenAbstractOwner
+  {
+    void OnItemsChanged(ItemChangeAction action, object sender);
+  }
+}
