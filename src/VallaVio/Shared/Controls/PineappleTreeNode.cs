@@ -394,16 +394,14 @@ namespace VallaVio.Shared.Controls
 
     #region navigation
     /// <summary>
-    /// Throws when this node is not in a collection: parent and treeView are both null, or the
-    /// collection is empty.
+    /// The first child node; throws when this node has no children.
     /// </summary>
     [Browsable(false)]
     public PineappleTreeNode FirstNode
     {
       get
       {
-        PineappleTreeNodeCollection owner=GetOwnerCollection();
-        return owner[0];
+        return nodes[0];
       }
     }
 
@@ -412,8 +410,7 @@ namespace VallaVio.Shared.Controls
     {
       get
       {
-        PineappleTreeNodeCollection owner=GetOwnerCollection();
-        return owner[owner.Count-1];
+        return nodes[nodes.Count-1];
       }
     }
 
