@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Reflection;
 using System.Windows.Forms;
+using VallaVio.Shared.Controls;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -45,6 +46,25 @@ static class Ui
 
     public static void Mouse(Control control, string method, MouseButtons buttons, int x, int y, int clicks = 1) =>
         Raise(control, method, new MouseEventArgs(buttons, clicks, x, y, 0));
+
+    /// <summary>Real X input through xdotool, e.g. "keydown ctrl click 1 keyup ctrl" at a control's point.</summary>
+    public static void X(Control control, System.Drawing.Point at, string actions, Func<bool> until)
+    {
+        System.Drawing.Point p = control.PointToScreen(at);
+        using Process xdotool = Process.Start(new ProcessStartInfo("xdotool", $"mousemove --sync {p.X} {p.Y} {actions}") { UseShellExecute = false })!;
+        xdotool.WaitForExit();
+        Stopwatch settle = Stopwatch.StartNew();
+        Pump(() => settle.ElapsedMilliseconds > 150 && until(), 5000);
+    }
+
+    /// <summary>Top of the node's row in client coordinates, found by hit testing down the middle.</summary>
+    public static int RowY(PineappleTreeView tree, PineappleTreeNode node)
+    {
+        for (int y = 0; y < tree.ClientSize.Height; y++)
+            if (tree.GetNodeAt(tree.ClientSize.Width / 2, y) == node)
+                return y;
+        return -1;
+    }
 
     public static Form Show(Control control, int width = 400, int height = 300)
     {

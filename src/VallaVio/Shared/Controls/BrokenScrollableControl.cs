@@ -189,19 +189,19 @@ namespace VallaVio.Shared.Controls
         case NonClientArea.WM_NCHITTEST:
           base.WndProc(ref m);
           // the header takes the mouse as the client area does, with y < 0
-          Point pt=PointToClient(NonClientArea.GetScreenPoint(m.LParam));
-          if (pt.Y<0 && pt.Y>=frame.Bottom-frame.Top && pt.X>=0 && pt.X<ClientSize.Width)
+          if (IsOverHeader(PointToClient(NonClientArea.GetScreenPoint(m.LParam)), frame))
             m.Result=(System.IntPtr)NonClientArea.HTCLIENT;
           return;
 
         case NonClientArea.WM_NCMOUSEMOVE:
         case NonClientArea.WM_NCLBUTTONDOWN:
         case NonClientArea.WM_NCLBUTTONUP:
-          // Windows turns the mouse over HTCLIENT into client messages itself; Mono sends them as they are
-          if (m.WParam.ToInt32()!=NonClientArea.HTCLIENT)
+          // Windows turns the mouse over the header into client messages itself; Mono sends these,
+          // its moves without a position
+          Point pos=PointToClient(MousePosition);
+          if (!IsOverHeader(pos, frame))
             break;
 
-          Point pos=PointToClient(NonClientArea.GetScreenPoint(m.LParam));
           if (m.Msg==NonClientArea.WM_NCMOUSEMOVE)
             OnMouseMove(new MouseEventArgs(MouseButtons, 0, pos.X, pos.Y, 0));
           else if (m.Msg==NonClientArea.WM_NCLBUTTONDOWN)
@@ -212,6 +212,11 @@ namespace VallaVio.Shared.Controls
       }
 
       base.WndProc(ref m);
+    }
+
+    private bool IsOverHeader(Point pt, Padding frame)
+    {
+      return pt.Y<0 && pt.Y>=frame.Bottom-frame.Top && pt.X>=0 && pt.X<ClientSize.Width;
     }
 
     private void PaintFrame(Graphics g)

@@ -589,8 +589,9 @@ namespace VallaVio.Shared.Controls {
 
     #region OnLostFocus
     protected override void OnLostFocus(EventArgs e) {
-      // Focus moving into the edit box must not end the edit it just began.
-      if (!tbLabelEdit.Focused) EndLabelEdit(labelEditCommitOnLostFocus, false);
+      // Focus moving into the edit box must not end the edit it just began. Mono tells of the loss
+      // before the box counts as Focused, but it already contains the focus then.
+      if (!tbLabelEdit.ContainsFocus) EndLabelEdit(labelEditCommitOnLostFocus, false);
       base.OnLostFocus(e);
       Invalidate(false);
     }
