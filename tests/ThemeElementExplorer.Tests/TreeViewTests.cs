@@ -282,7 +282,9 @@ public class TreeViewTests: System.IDisposable
     {
         Assert.Same(b1, PineappleTreeView.SearchDown(a, "BETA ONE"));
         Assert.Same(a2, PineappleTreeView.SearchDown(a1, "alpha"));
-        Assert.Null(PineappleTreeView.SearchDown(a, "missing"));
+        System.Threading.Tasks.Task<PineappleTreeNode> missing = System.Threading.Tasks.Task.Run(() => PineappleTreeView.SearchDown(a, "missing"));
+        Assert.True(missing.Wait(5000), "SearchDown must end");
+        Assert.Null(missing.Result);
 
         Assert.Same(a2, PineappleTreeView.SearchUp(b1, "alpha t"));
         Assert.Same(a, PineappleTreeView.SearchUp(a1, "alpha"));
