@@ -58,6 +58,13 @@ public class TreeViewTests: System.IDisposable
         a.Subitems[0].Text = "short";
         Application.DoEvents();
         Assert.Equal(plain, Ui.RowY(tree, a1) - Ui.RowY(tree, a));
+
+        // a wider view widens the autosize columns, and its rows take clicks across the new width
+        int nameWidth = name.Width;
+        form.Width += 100;
+        Application.DoEvents();
+        Assert.Equal(nameWidth + 50, name.Width);
+        Assert.Same(a, tree.GetNodeAt(tree.ClientSize.Width - 3, Ui.RowY(tree, a) + 2));
     }
 
     [Fact]

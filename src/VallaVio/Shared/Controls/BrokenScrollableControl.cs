@@ -155,8 +155,12 @@ namespace VallaVio.Shared.Controls
     protected override void OnSizeChanged(System.EventArgs e)
     {
       base.OnSizeChanged(e);
-      if (IsHandleCreated)
-        UpdateColumns();
+      if (!IsHandleCreated)
+        return;
+
+      UpdateColumns();
+      // the rows span the new width, and wrapped text may take other heights
+      (this as IBrokenAbstractOwner)?.OnItemsChanged(ItemChangeAction.ItemChanged, null);
     }
 
     protected override void OnScroll(ScrollEventArgs se)
