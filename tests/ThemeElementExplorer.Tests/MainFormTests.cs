@@ -8,9 +8,10 @@ namespace ThemeElementExplorer.Tests;
 
 public class MainFormTests
 {
-    static MainForm Open(out PineappleTreeView tree)
+    static MainForm Open(out PineappleTreeView tree, System.EventHandler? whileScanning = null)
     {
         MainForm form = new();
+        form.Shown += whileScanning;
         form.Show();
         PineappleTreeView view = tree = Ui.Field<PineappleTreeView>(form, "ptvElements");
         Ui.Pump(() => view.Enabled);
@@ -29,8 +30,16 @@ public class MainFormTests
     [Fact]
     public void ScanListsTheDefinedClassesWithPartsAndStates()
     {
-        using MainForm form = Open(out PineappleTreeView tree);
+        string? scanning = null;
+        using MainForm form = Open(out PineappleTreeView tree, (sender, _) =>
+        {
+            ProgressBar bar = Ui.Field<ProgressBar>(sender!, "progressBar");
+            Assert.True(bar.Visible && bar.Style == ProgressBarStyle.Marquee);
+            Assert.False(Ui.Field<ToolStrip>(sender!, "toolStrip").Enabled);
+            scanning = Ui.Field<Label>(sender!, "lblProgress").Text;
+        });
 
+        Assert.Equal("Scanning Theme Classes...", scanning);
         Assert.True(Ui.Field<ToolStrip>(form, "toolStrip").Enabled);
         Assert.False(Ui.Field<ProgressBar>(form, "progressBar").Visible);
         string[] classes = tree.Nodes.Select(n => n.Text).ToArray();
