@@ -166,7 +166,8 @@ namespace VallaVio.Shared.Controls
     protected override void OnScroll(ScrollEventArgs se)
     {
       base.OnScroll(se);
-      nonClientHandler.Invalidate();
+      if (columnHeaderStyle!=ColumnHeaderStyle.None)
+        nonClientHandler.Invalidate();
     }
 
     protected override void WndProc(ref Message m)
