@@ -138,10 +138,5 @@ namespace VallaVio.Shared.Controls
       if (ownerView!=null)
         ((IBrokenAbstractOwner)ownerView).OnItemsChanged(ItemChangeAction.ItemChanged, this);
     }
-
-    public override string ToString()
-    {
-      return "Column: "+headerText;
-    }
   }
 }
