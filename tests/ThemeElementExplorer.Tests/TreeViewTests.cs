@@ -88,14 +88,23 @@ public class TreeViewTests: System.IDisposable
     [Fact]
     public void UpAndDownWalkTheOpenRows()
     {
+        a2.Nodes.Add("Alpha two deep");
         tree.SelectedNode = a;
         List<string> walk = [];
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < 5; i++)
         {
             Key(Keys.Down);
             walk.Add(tree.SelectedNode.Text);
         }
-        Assert.Equal(["Alpha one", "Alpha two", "Beta", "Beta one"], walk);
+        Assert.Equal(["Alpha one", "Alpha two", "Alpha two deep", "Beta", "Beta one"], walk);
+
+        walk.Clear();
+        for (int i = 0; i < 5; i++)
+        {
+            Key(Keys.Up);
+            walk.Add(tree.SelectedNode.Text);
+        }
+        Assert.Equal(["Beta", "Alpha two deep", "Alpha two", "Alpha one", "Alpha"], walk);
 
         b.Collapse();
         a.Collapse();
@@ -156,9 +165,16 @@ public class TreeViewTests: System.IDisposable
     {
         tree.ShowCheckboxes = true;
         tree.GroupCheckbox = true;
+        PineappleTreeNode a1x = a1.Nodes.Add("Alpha one x");
 
         Click(a, 20);
-        Assert.True(a.IsChecked && a1.IsChecked && a2.IsChecked);
+        Assert.True(a.IsChecked && a1.IsChecked && a2.IsChecked && a1x.IsChecked);
+
+        // a grandchild's change reaches the grandparent
+        a1x.IsChecked = false;
+        Assert.True(Ui.Field<bool>(a, "isMixed"));
+        a1x.IsChecked = true;
+        Assert.False(Ui.Field<bool>(a, "isMixed"));
 
         Click(a2, 34);
         Assert.False(a2.IsChecked);
@@ -263,11 +279,20 @@ public class TreeViewTests: System.IDisposable
         Ui.X(tree, new Point(50, headerY), "click 1", () => clicked.Count == 2);
         Assert.Equal([1, 0], clicked);
 
+        // without ColumnsResize a border is no grab zone: pressing it clicks the column right of it
+        Ui.X(tree, new Point(120, headerY), "mousedown 1", () => clicked.Count == 3);
+        Ui.X(tree, new Point(150, headerY), "mouseup 1", () => true);
+        Assert.Equal(120, first.Width);
+        Assert.Equal([1, 0, 1], clicked);
+
+        tree.ColumnsResize = true;
+        // so that the next press at the same point is no double click
+        System.Threading.Thread.Sleep(SystemInformation.DoubleClickTime);
         Ui.X(tree, new Point(120, headerY), "mousedown 1", () => true);
         Ui.X(tree, new Point(150, headerY), "", () => true);
         Ui.X(tree, new Point(150, headerY), "mouseup 1", () => first.Width != 120);
         Assert.Equal(150, first.Width);
-        Assert.Equal([1, 0], clicked);
+        Assert.Equal([1, 0, 1], clicked);
     }
 
     [Fact]
@@ -287,13 +312,15 @@ public class TreeViewTests: System.IDisposable
     [Fact]
     public void SearchWalksDownAndUpThroughBranches()
     {
+        PineappleTreeNode deep = a2.Nodes.Add("Alpha two deep");
+        a2.Collapse();
         Assert.Same(b1, PineappleTreeView.SearchDown(a, "BETA ONE"));
         Assert.Same(a2, PineappleTreeView.SearchDown(a1, "alpha"));
         System.Threading.Tasks.Task<PineappleTreeNode> missing = System.Threading.Tasks.Task.Run(() => PineappleTreeView.SearchDown(a, "missing"));
         Assert.True(missing.Wait(5000), "SearchDown must end");
         Assert.Null(missing.Result);
 
-        Assert.Same(a2, PineappleTreeView.SearchUp(b1, "alpha t"));
+        Assert.Same(deep, PineappleTreeView.SearchUp(b1, "alpha t"));
         Assert.Same(a, PineappleTreeView.SearchUp(a1, "alpha"));
         Assert.Null(PineappleTreeView.SearchUp(b1, "missing"));
     }
@@ -306,7 +333,14 @@ public class TreeViewTests: System.IDisposable
         PineappleTreeNode last = b.Nodes.Add("Last");
         tree.AutoScroll = true;
         b.Collapse();
+        a.Collapse();
         Application.DoEvents();
+
+        bool repainted = false;
+        tree.Invalidated += (_, _) => repainted = true;
+        tree.EnsureVisible(a1);
+        Assert.False(a.IsCollapsed);
+        Assert.True(repainted);
 
         tree.EnsureVisible(last);
         Application.DoEvents();
@@ -314,5 +348,36 @@ public class TreeViewTests: System.IDisposable
         Assert.True(tree.AutoScrollPosition.Y < 0);
         int y = Ui.RowY(tree, last);
         Assert.InRange(y, 0, tree.ClientSize.Height);
+
+        // a node already in view lower down keeps the view where it is
+        Point scrolled = tree.AutoScrollPosition;
+        tree.EnsureVisible(b.Nodes[b.Nodes.Count - 2]);
+        Assert.Equal(scrolled, tree.AutoScrollPosition);
+
+        // a node added inside an update is laid out first
+        tree.BeginUpdate();
+        PineappleTreeNode late = a.Nodes.Add("Late");
+        tree.EnsureVisible(late);
+        tree.EndUpdate();
+        Application.DoEvents();
+        Assert.InRange(Ui.RowY(tree, late), 0, tree.ClientSize.Height);
+    }
+
+    [Fact]
+    public void ClearEmptiesTheRowsAndTheSelection()
+    {
+        tree.EmptyListText = "Empty";
+        tree.SelectedNode = b;
+        int y = Ui.RowY(tree, a) + 2;
+
+        tree.Nodes.Clear();
+        Assert.Null(tree.SelectedNode);
+        Assert.Null(b.TreeView);
+        Assert.Null(tree.GetNodeAt(60, y));
+
+        using Bitmap bitmap = new(tree.ClientSize.Width, tree.ClientSize.Height);
+        using (Graphics g = Graphics.FromImage(bitmap))
+            Ui.Raise(tree, "OnPaint", new PaintEventArgs(g, tree.ClientRectangle));
+        Assert.Contains(Enumerable.Range(0, bitmap.Width), x => bitmap.GetPixel(x, bitmap.Height / 2).A != 0);
     }
 }

@@ -58,7 +58,24 @@ namespace VallaVio.Shared.Controls
 
       protected override void RemoveItem(int index)
       {
-        PineappleTreeNode node=this[index];
+        Detach(this[index]);
+        base.RemoveItem(index);
+        UpdateOwner();
+      }
+
+      protected override void ClearItems()
+      {
+        foreach (PineappleTreeNode node in this)
+          Detach(node);
+        base.ClearItems();
+        UpdateOwner();
+      }
+
+      /// <summary>
+      /// Takes a node that is being removed out of the selection, ends its label edit and detaches it.
+      /// </summary>
+      private void Detach(PineappleTreeNode node)
+      {
         PineappleTreeView ownerView=GetOwnerView();
 
         if (node.Selected && ownerView!=null)
@@ -70,14 +87,6 @@ namespace VallaVio.Shared.Controls
         node.SetOwnerRecursive(null);
         node.parent=null;
         node.PositionCacheTag=null;
-        base.RemoveItem(index);
-        UpdateOwner();
-      }
-
-      protected override void ClearItems()
-      {
-        base.ClearItems();
-        UpdateOwner();
       }
 
       /// <summary>
@@ -286,6 +295,10 @@ namespace VallaVio.Shared.Controls
       if (imageIndex!=-1 && treeView.ImageList!=null)
         iconSize+=treeView.ImageList.ImageSize.Width+treeView.IconPadding.Horizontal+iconPadding.Horizontal;
 
+      // DrawNode draws the checkbox before the icon and the text
+      if (showCheckbox && treeView.ShowCheckboxes)
+        iconSize+=treeView.CheckboxSize.Width+treeView.CheckboxPadding.Horizontal;
+
       Padding pad=textPadding+treeView.TextPadding;
       if (treeView.Columns.Count>0)
         pad+=treeView.Columns[0].TextPadding;
@@ -330,9 +343,8 @@ namespace VallaVio.Shared.Controls
       if (showCheckbox && treeView.ShowCheckboxes)
         width-=treeView.CheckboxSize.Width+treeView.CheckboxPadding.Horizontal;
 
-      // Room for an icon is kept whenever an ImageList exists, even when imageIndex is -1.
-      // DrawNode indents only when there is an icon.
-      if (treeView.ImageList!=null)
+      // Room for an icon is kept only where DrawNode draws one
+      if (treeView.ImageList!=null && imageIndex!=-1)
         width-=treeView.ImageList.ImageSize.Width+treeView.IconPadding.Horizontal+IconPadding.Horizontal;
 
       width-=column.TextPadding.Horizontal+TextPadding.Horizontal+treeView.TextPadding.Horizontal;
@@ -783,9 +795,12 @@ namespace VallaVio.Shared.Controls
         }
       }
 
-      // Only this node is recomputed; a grandparent does not learn about the change from here.
       if (found && isChecked!=setChecked)
         isChecked=setChecked;
+
+      // every ancestor is recomputed in turn
+      if (parent!=null)
+        parent.OnChildChecked();
     }
 
     protected virtual bool OnExpand()

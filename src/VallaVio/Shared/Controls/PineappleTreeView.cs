@@ -235,10 +235,6 @@ namespace VallaVio.Shared.Controls {
 
     #region RearrangeContent
     private void RearrangeContent(PineappleTreeNode sender) {
-      // With no root nodes the old cache is kept as is; OnPaint's empty-list text depends on
-      // positionCache.Count being zero.
-      if (nodes.Count == 0) return;
-
       int nodesRight = ClientSize.Width - Padding.Right;
       UpdateColumns();
 
@@ -429,8 +425,12 @@ namespace VallaVio.Shared.Controls {
 
       PineappleTreeNode prev = node.PrevNode;
       // есть предыдущий сиблинг
-      if (prev != null)
-        node = !prev.IsCollapsed && prev.Nodes.Count > 0 ? prev.Nodes[prev.Nodes.Count - 1] : prev;
+      if (prev != null) {
+        // and into its deepest last visible descendant
+        node = prev;
+        while (!node.IsCollapsed && node.Nodes.Count > 0)
+          node = node.Nodes[node.Nodes.Count - 1];
+      }
       // нет -- значит, это первый нод в списке. значит, возвращением должен
       // быть паренный нод
       else node = node.Parent;
@@ -443,13 +443,15 @@ namespace VallaVio.Shared.Controls {
     private static PineappleTreeNode GetNextNode(PineappleTreeNode node) {
       if (node == null) return null;
 
-      // Going down moves to the first child when expanded, else the next sibling, else the
-      // parent's next sibling. It climbs only one level, so at the end of a nested branch it may
-      // return null.
-      node = !node.IsCollapsed && node.Nodes.Count > 0 ? node.Nodes[0] : (node.NextNode ?? (node.Parent == null ? null : node.Parent.NextNode));
-      if (node == null) return null;
+      // Going down moves to the first child when expanded, else the next sibling, else the next
+      // sibling of the nearest ancestor that has one.
+      if (!node.IsCollapsed && node.Nodes.Count > 0) return node.Nodes[0];
+      while (node.NextNode == null) {
+        node = node.Parent;
+        if (node == null) return null;
+      }
 
-      return node;
+      return node.NextNode;
     }
     #endregion
 
@@ -473,7 +475,7 @@ namespace VallaVio.Shared.Controls {
     }
 
     private int GetResizingColumnIndex(int x, int y) {
-      if (columnHeaderStyle != ColumnHeaderStyle.Clickable) return -1;
+      if (columnHeaderStyle != ColumnHeaderStyle.Clickable || !columnsResize) return -1;
 
       // заголовок находится выше нулевой точки
       if (y >= 0) return -1;
@@ -813,7 +815,7 @@ namespace VallaVio.Shared.Controls {
           // node glyph
           Image img = node.IsCollapsed ? expandImage : collapseImage;
           if (img != null && node.Nodes.Count > 0)
-            g.DrawImage(img, (int) (node.Level * indent + Math.Round((indent - img.Width) / 2f)), yPos + (height - img.Height) / 2, img.Width,
+            g.DrawImage(img, (int) (node.Level * indent + Math.Round((indent - img.Width) / 2f)) + AutoScrollPosition.X, yPos + (height - img.Height) / 2, img.Width,
               img.Height);
         }
 
@@ -1221,12 +1223,12 @@ namespace VallaVio.Shared.Controls {
         parent = parent.Parent;
       }
 
-      if (up)
+      // A node that was never laid out (added inside BeginUpdate/EndUpdate) is laid out here too.
+      if (up || node.PositionCacheTag == null) {
         RearrangeContent(node);
+        Invalidate();
+      }
 
-      // RearrangeContent above runs only when an ancestor was collapsed; if the node was never
-      // laid out (for example, no rearrange has run since it was added), PositionCacheTag is null
-      // here and the cast yields null.
       PositionCache cache = (PositionCache)node.PositionCacheTag;
 
       // оно выше уровня верхней грани
@@ -1244,7 +1246,7 @@ namespace VallaVio.Shared.Controls {
       }
 
       // оно заходит за нижнюю грань
-      if (pos + cache.Height > ClientRectangle.Height) {
+      if (pos + cache.Height > -AutoScrollPosition.Y + ClientRectangle.Height) {
         pos = pos + cache.Height - ClientRectangle.Height;
         if (pos < 0) pos = 0;
 
@@ -1401,7 +1403,7 @@ namespace VallaVio.Shared.Controls {
         // закончился список -- пытаемся вернуться в ветви выше
         if (prev == null) {
           // Moving up to the parent tests the parent itself. Moving to a previous sibling goes to
-          // its last child only, one level down, not to the deepest node.
+          // its deepest last node, collapsed or not.
           node = node.Parent;
           // нет на верху оказалось
           if (node == null)
@@ -1410,7 +1412,7 @@ namespace VallaVio.Shared.Controls {
         else {
           // есть-следующий, идем на него -- и в самый конец его иерархии
           node = prev;
-          if (node.Nodes.Count > 0)
+          while (node.Nodes.Count > 0)
             node = node.LastNode;
         }
 
@@ -1565,9 +1567,9 @@ namespace VallaVio.Shared.Controls {
     public bool ShowToolTip {
       get { return toolTip != null; }
       set {
-        // Setting true again replaces the ToolTip without disposing the previous one.
         if (value) {
-          toolTip = new ToolTip();
+          if (toolTip == null)
+            toolTip = new ToolTip();
           toolTip.InitialDelay = 500;
         }
         else {
