@@ -367,11 +367,13 @@ public class TreeViewTests: System.IDisposable
     public void ClearEmptiesTheRowsAndTheSelection()
     {
         tree.EmptyListText = "Empty";
-        tree.SelectedNode = b;
+        PineappleTreeNode grandchild = a1.Nodes.Add("Alpha one one");
+        tree.SelectedNode = grandchild;
         int y = Ui.RowY(tree, a) + 2;
 
         tree.Nodes.Clear();
         Assert.Null(tree.SelectedNode);
+        Assert.Empty(tree.SelectedNodes);
         Assert.Null(b.TreeView);
         Assert.Null(tree.GetNodeAt(60, y));
 

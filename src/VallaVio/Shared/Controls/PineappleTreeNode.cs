@@ -38,12 +38,12 @@ namespace VallaVio.Shared.Controls
         return ownerNode.TreeView;
       }
 
-      private void UpdateOwner()
+      private void UpdateOwner(ItemChangeAction action)
       {
         if (ownerView!=null)
-          ((IBrokenAbstractOwner)ownerView).OnItemsChanged(ItemChangeAction.ItemChanged, this);
+          ((IBrokenAbstractOwner)ownerView).OnItemsChanged(action, this);
         else if (ownerNode!=null && !ownerNode.isCollapsed)
-          ((IBrokenAbstractOwner)ownerNode).OnItemsChanged(ItemChangeAction.ItemChanged, this);
+          ((IBrokenAbstractOwner)ownerNode).OnItemsChanged(action, this);
       }
 
       protected override void InsertItem(int index, PineappleTreeNode item)
@@ -53,14 +53,14 @@ namespace VallaVio.Shared.Controls
         item.SetLevelRecursive(ownerView!=null ? 0 : ownerNode.level+1);
         item.parent=ownerNode;
         item.PositionCacheTag=null;
-        UpdateOwner();
+        UpdateOwner(ItemChangeAction.ItemChanged);
       }
 
       protected override void RemoveItem(int index)
       {
         Detach(this[index]);
         base.RemoveItem(index);
-        UpdateOwner();
+        UpdateOwner(ItemChangeAction.ItemRemoved);
       }
 
       protected override void ClearItems()
@@ -68,7 +68,7 @@ namespace VallaVio.Shared.Controls
         foreach (PineappleTreeNode node in this)
           Detach(node);
         base.ClearItems();
-        UpdateOwner();
+        UpdateOwner(ItemChangeAction.ItemRemoved);
       }
 
       /// <summary>
