@@ -149,6 +149,12 @@ public class TreeViewTests: System.IDisposable
         CtrlClick(b1);
         Assert.Equal([a1, b1], tree.SelectedNodes);
 
+        // a plain click on a node of the selection keeps that node alone, and selected
+        Click(a1, 60);
+        Assert.Equal([a1], tree.SelectedNodes);
+        Assert.True(a1.Selected);
+        CtrlClick(b1);
+
         // a node of another level starts a new selection
         CtrlClick(b);
         Assert.Equal([b], tree.SelectedNodes);
@@ -164,6 +170,9 @@ public class TreeViewTests: System.IDisposable
     public void GroupCheckboxChecksChildrenAndShowsMixedParent()
     {
         tree.ShowCheckboxes = true;
+        // without GroupCheckbox each box stands alone
+        a1.IsChecked = a2.IsChecked = true;
+        Assert.False(a.IsChecked);
         tree.GroupCheckbox = true;
         PineappleTreeNode a1x = a1.Nodes.Add("Alpha one x");
 
@@ -199,8 +208,12 @@ public class TreeViewTests: System.IDisposable
     {
         tree.LabelEdit = true;
         tree.NodeEditing += (_, e) => e.Text = e.Text.ToUpperInvariant();
-        tree.NodeEdited += (_, e) => e.Cancel = e.Text.Length == 0;
         TextBox box = tree.Controls.OfType<TextBox>().Single();
+        TextBox other = new();
+        form.Controls.Add(other);
+        int edited = 0;
+        // the handler takes the focus away from the edit box, as a dialog would
+        tree.NodeEdited += (_, e) => { edited++; other.Focus(); e.Cancel = e.Text.Length == 0; };
 
         Click(b, 60);
         tree.Focus();
@@ -212,6 +225,7 @@ public class TreeViewTests: System.IDisposable
         box.Text = "Gamma";
         Ui.Raise(box, "OnKeyDown", new KeyEventArgs(Keys.Return));
         Assert.Equal("Gamma", b.Text);
+        Assert.Equal(1, edited);
         Assert.False(box.Visible);
 
         tree.BeginLabelEdit(b);

@@ -761,7 +761,7 @@ namespace VallaVio.Shared.Controls
         eventsLock=false;
       }
 
-      if (parent!=null)
+      if (parent!=null && treeView.GroupCheckbox)
         parent.OnChildChecked();
 
       UpdateTreeView(ItemChangeAction.Repaint);
@@ -948,6 +948,7 @@ namespace VallaVio.Shared.Controls
       set
       {
         font=value;
+        textSizeDirty=true;
       }
     }
 

@@ -390,9 +390,6 @@ namespace VallaVio.Shared.Controls {
         if (selectedNode != null && exclusive)
           selectedNode.Selected = false;
 
-        if (node != null)
-          node.Selected = true;
-
         selectedNode = node;
 
         if (exclusive) {
@@ -401,8 +398,10 @@ namespace VallaVio.Shared.Controls {
           selectedNodes.Clear();
         }
 
-        if (node != null)
+        if (node != null) {
+          node.Selected = true;
           selectedNodes.Add(node);
+        }
       }
 
       EventHandler<NodeSelectEventArgs> del = (EventHandler<NodeSelectEventArgs>) (Events[OnNodeSelect]);
@@ -1810,28 +1809,30 @@ namespace VallaVio.Shared.Controls {
         return;
       }
 
+      // renamingNode is cleared before the event, so a focus loss during it does not end the edit
+      // twice: any repeat call only refocuses.
+      PineappleTreeNode node = renamingNode;
+      renamingNode = null;
+
       // NodeEdited subscribers can change the final text or reject it; the node is updated only if
       // the edit is still committed.
-      if (commit && renamingNode != null) {
+      if (commit) {
         string text = tbLabelEdit.Text;
 
         // событие: конец редактировань
         EventHandler<NodeEditedEventArgs> del = (EventHandler<NodeEditedEventArgs>) (Events[OnNodeEdited]);
         if (del != null) {
-          NodeEditedEventArgs e = new NodeEditedEventArgs(renamingNode, text);
+          NodeEditedEventArgs e = new NodeEditedEventArgs(node, text);
           del(this, e);
 
           text = e.Text;
           commit = !e.Cancel;
         }
 
-        if (commit && renamingNode != null)
-          renamingNode.OnLabelEdited(text);
+        if (commit)
+          node.OnLabelEdited(text);
       }
 
-      // Hidden after the commit so a focus loss during the event does not end the edit twice.
-      // renamingNode is cleared first, so any repeat call only refocuses.
-      renamingNode = null;
       tbLabelEdit.Visible = false;
 
       if (focus)
