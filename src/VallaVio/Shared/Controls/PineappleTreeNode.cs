@@ -743,7 +743,8 @@ namespace VallaVio.Shared.Controls
 
     /// <summary>
     /// eventsLock stops the children, while they are being set here, from running their own change
-    /// handling and each notifying the parent. The parent is refreshed once, below.
+    /// handling and each notifying the parent. With group checkboxes on, the parent is refreshed
+    /// once, below.
     /// </summary>
     protected virtual void OnCheckedChanged()
     {
