@@ -174,9 +174,9 @@ namespace VallaVio.Shared.Controls {
         if (senderNode == null || !senderNode.Nodes.Contains(selectedNode)) {
           selectedNode = null;
           selectedNodes.Clear();
-          EventHandler<NodeSelectEventArgs> node = (EventHandler<NodeSelectEventArgs>) (Events[OnNodeSelect]);
-          if (node != null)
-            node(this, new NodeSelectEventArgs(null));
+          EventHandler<NodeSelectEventArgs> del = (EventHandler<NodeSelectEventArgs>) (Events[OnNodeSelect]);
+          if (del != null)
+            del(this, new NodeSelectEventArgs(null));
         }
       }
 
@@ -1213,17 +1213,17 @@ namespace VallaVio.Shared.Controls {
       updateCount++;
 
       PineappleTreeNode parent = node.Parent;
-      bool up = false;
+      bool parentWasCollapsed = false;
 
       while (parent != null) {
-        up |= parent.IsCollapsed;
+        parentWasCollapsed |= parent.IsCollapsed;
 
         parent.Expand(false);
         parent = parent.Parent;
       }
 
       // A node that was never laid out (added inside BeginUpdate/EndUpdate) is laid out here too.
-      if (up || node.PositionCacheTag == null) {
+      if (parentWasCollapsed || node.PositionCacheTag == null) {
         RearrangeContent(node);
         Invalidate();
       }
