@@ -754,7 +754,7 @@ namespace VallaVio.Shared.Controls
       if (treeView==null || !treeView.ShowCheckboxes || !showCheckbox)
         return;
 
-      if (treeView!=null && treeView.GroupCheckbox)
+      if (treeView.GroupCheckbox)
       {
         eventsLock=true;
         for (int i=0; i<nodes.Count; i++)

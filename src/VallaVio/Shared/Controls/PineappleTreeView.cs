@@ -303,7 +303,6 @@ namespace VallaVio.Shared.Controls {
         }
       }
 
-      cache.Active = true;
       yOffset += cache.Height;
 
       // Children of a collapsed node lose their cache tag, so they get a fresh PositionCache when
