@@ -1,7 +1,7 @@
 namespace VallaVio.Shared.Controls
 {
   /// <summary>
-  /// Item of a broken abstract collection, which hands it its owner and index
+  /// Item of a BrokenAbstractAddableCollection, which hands it its owner and index
   /// </summary>
   internal interface IBrokenAbstractItem<TOwner>
   {

@@ -1,7 +1,7 @@
 namespace VallaVio.Shared.Controls
 {
   /// <summary>
-  /// Owner of a broken abstract collection; told of every change to its items
+  /// Owner of a BrokenAbstractAddableCollection; told of every change to its items
   /// </summary>
   internal interface IBrokenAbstractOwner
   {

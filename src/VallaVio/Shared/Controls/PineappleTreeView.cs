@@ -1326,11 +1326,8 @@ namespace VallaVio.Shared.Controls {
     /// Enumerates all the nodes contained in a tree view.
     /// </summary>
     /// <remarks>
-    /// The The enumeration yields the nodes at the top (first level) of the tree view
-    /// itself; those nodes follow each other in sequential order as document by the Index
-    /// value of each TreeNode object. After these top level nodes are yielded,
-    /// all subsequent nodes for each first-level node are returned. The first level nodes then
-    /// returns the enumeration of their first level nodes and so forth.</remarks>
+    /// Each top-level node is yielded in its order in Nodes, followed by all of its descendants,
+    /// depth first, before the next top-level node.</remarks>
     /// <returns>Enumeration that yields all the nodes in a TreeView control, independent of level
     /// or expansion state.</returns>
     public IEnumerable<PineappleTreeNode> EnumerateAllNodes() {
