@@ -744,7 +744,7 @@ namespace VallaVio.Shared.Controls
     /// <summary>
     /// eventsLock stops the children, while they are being set here, from running their own change
     /// handling and each notifying the parent. With group checkboxes on, the parent is refreshed
-    /// once, below.
+    /// once, after them.
     /// </summary>
     protected virtual void OnCheckedChanged()
     {
@@ -760,10 +760,10 @@ namespace VallaVio.Shared.Controls
         for (int i=0; i<nodes.Count; i++)
           nodes[i].IsChecked=isChecked;
         eventsLock=false;
-      }
 
-      if (parent!=null && treeView.GroupCheckbox)
-        parent.OnChildChecked();
+        if (parent!=null)
+          parent.OnChildChecked();
+      }
 
       UpdateTreeView(ItemChangeAction.Repaint);
     }
